@@ -25,7 +25,7 @@ public static class AppUpdater
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
-            using var yanit = await http.GetAsync("https://api.urun-tarih.example/api/version");
+            using var yanit = await http.GetAsync(BarkodKatalog.UrunTarihSunucusu + "/api/version");
             if (!yanit.IsSuccessStatusCode) return null;
             using var document = JsonDocument.Parse(await yanit.Content.ReadAsStringAsync());
             var kok = document.RootElement;

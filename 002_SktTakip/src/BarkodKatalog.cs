@@ -20,6 +20,9 @@ public static class BarkodKatalog
 {
     private static readonly TimeSpan ZamanAsimi = TimeSpan.FromSeconds(5);
 
+    /// <summary>Ürün-tarih servisinin kök adresi (barkod havuzu ve güncelleme); SKT_URUN_TARIH_SUNUCUSU ile değişir.</summary>
+    public static readonly string UrunTarihSunucusu = Environment.GetEnvironmentVariable("SKT_URUN_TARIH_SUNUCUSU") ?? "https://api.urun-tarih.example";
+
     // ---- Yerel kopya (yerel veritabanındaki barkod_katalog tablosu) ----
 
     public static void Init()
@@ -99,7 +102,7 @@ public static class BarkodKatalog
         try
         {
             using var http = new HttpClient { Timeout = ZamanAsimi };
-            using var yanit = await http.GetAsync($"https://api.urun-tarih.example/api/barcode/{barkod}");
+            using var yanit = await http.GetAsync($"{UrunTarihSunucusu}/api/barcode/{barkod}");
             if (!yanit.IsSuccessStatusCode) return new Sonuc { Bulundu = false };
             using var document = JsonDocument.Parse(await yanit.Content.ReadAsStringAsync());
             var kok = document.RootElement;
@@ -130,7 +133,7 @@ public static class BarkodKatalog
                 var payload = JsonSerializer.Serialize(new { barkod, urunAdi, lisansAnahtari = lisans });
                 using var http = new HttpClient { Timeout = ZamanAsimi };
                 var icerik = new StringContent(payload, Encoding.UTF8, "application/json");
-                await http.PostAsync("https://api.urun-tarih.example/api/barcode", icerik);
+                await http.PostAsync(UrunTarihSunucusu + "/api/barcode", icerik);
             }
             catch { /* sessiz — katkı gitmediyse yerel kopya zaten kaydedildi */ }
         });
@@ -158,7 +161,7 @@ public static class BarkodKatalog
                 var payload = JsonSerializer.Serialize(new { lisansAnahtari = lisans, urunler = gonderilecek });
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
                 var icerik = new StringContent(payload, Encoding.UTF8, "application/json");
-                await http.PostAsync("https://api.urun-tarih.example/api/barcode/batch", icerik);
+                await http.PostAsync(UrunTarihSunucusu + "/api/barcode/batch", icerik);
             }
             catch { /* sessiz */ }
         });

@@ -16,7 +16,7 @@ namespace SktTakip;
 public static class OnlineLicense
 {
     /// <summary>Lisans sunucusunun kök adresi (PublicLicenseService base URL'i).</summary>
-    public const string ApiBaseUrl = "https://api.license-service.example";
+    public static readonly string ApiBaseUrl = Environment.GetEnvironmentVariable("SKT_LISANS_SUNUCUSU") ?? "https://api.license-service.example";
 
     /// <summary>İnternet kesildiğinde son başarılı doğrulamadan sonra program bu süre kadar yerel fişle çalışmaya devam eder.</summary>
     public static readonly TimeSpan OfflineToleransi = TimeSpan.FromDays(7);
@@ -131,7 +131,7 @@ public static class OnlineLicense
             return new Durum
             {
                 Valid = false,
-                SunucuUlasilamadi = true,
+                SunucuUlasilamadi = sunucuHata == null,
                 Message = sunucuHata ?? "Sunucuya ulaşılamadı ve bu bilgisayarda daha önce kaydedilmiş bir lisans yok."
                           + "\nİlk etkinleştirme için internet bağlantısı gereklidir."
             };
