@@ -114,6 +114,9 @@ public class MainForm : Form
         var alt = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 50, Padding = new Padding(6), BackColor = Theme.Bg };
         alt.Controls.Add(Dugme("✏  Düzenle", Duzenle));
         alt.Controls.Add(Dugme("🗑  Sil", Sil));
+        alt.Controls.Add(Dugme("📤  Excel'e Aktar", ExceleAktar));
+        alt.Controls.Add(Dugme("📄  Şablon İndir", SablonIndir));
+        alt.Controls.Add(Dugme("📥  Excel'den Yükle", ExceldenYukle));
         liste.Controls.Add(grid);
         liste.Controls.Add(alt);
         sekmeler.TabPages.Add(liste);
@@ -146,6 +149,7 @@ public class MainForm : Form
     private static Button Dugme(string metin, Action tik)
     {
         var b = Theme.MakeGhostButton(metin);
+        b.Width = 172;
         b.Click += (s, e) => tik();
         return b;
     }
@@ -245,5 +249,62 @@ public class MainForm : Form
             return;
         Database.Sil(id);
         ListeyiYenile();
+    }
+
+    // ---- Excel ----
+
+    private static string? KayitYeri(string dosyaAdi)
+    {
+        using var d = new SaveFileDialog { Filter = "Excel dosyası (*.xlsx)|*.xlsx", FileName = dosyaAdi };
+        return d.ShowDialog() == DialogResult.OK ? d.FileName : null;
+    }
+
+    private void ExceleAktar()
+    {
+        if (KayitYeri($"SKT_Urunler_{DateTime.Now:yyyy-MM-dd}.xlsx") is not string yol) return;
+        var urunler = Database.Tumunu();
+        ExcelHelper.DisaAktar(yol, urunler);
+        MessageBox.Show($"{urunler.Count} ürün Excel'e aktarıldı:\n{yol}", "Excel'e Aktar", MessageBoxButtons.OK, MessageBoxIcon.Information);
+    }
+
+    private void SablonIndir()
+    {
+        if (KayitYeri("SKT_Yukleme_Sablonu.xlsx") is not string yol) return;
+        ExcelHelper.SablonOlustur(yol);
+        MessageBox.Show($"Şablon kaydedildi:\n{yol}\n\nDoldurduktan sonra 'Excel'den Yükle' ile yükleyin.", "Şablon İndir", MessageBoxButtons.OK, MessageBoxIcon.Information);
+    }
+
+    private void ExceldenYukle()
+    {
+        using var d = new OpenFileDialog { Filter = "Excel dosyası (*.xlsx;*.xls)|*.xlsx;*.xls" };
+        if (d.ShowDialog() != DialogResult.OK) return;
+        MessageBox.Show(ExceldenYukle(d.FileName), "Excel'den Yükle", MessageBoxButtons.OK, MessageBoxIcon.Information);
+    }
+
+    /// <summary>Dosyayı okur; kayıtlı olanları ve dosyada tekrar edenleri atlayıp kalanları toplu ekler. Dönüş: özet metni.</summary>
+    public string ExceldenYukle(string dosyaYolu)
+    {
+        var sonuc = ExcelHelper.IceriAktar(dosyaYolu);
+        var imzalar = Database.MevcutImzalar();
+        var eklenecek = new List<(string Barkod, string UrunAdi, string Raf, string Skt)>();
+        int atlanan = 0;
+        foreach (var (barkod, ad, raf, skt) in sonuc.Eklenecek)
+        {
+            if (!imzalar.Add(Database.Imza(barkod, ad, skt))) { atlanan++; continue; }
+            eklenecek.Add((barkod, ad, raf, skt));
+        }
+
+        int eklenen = Database.EkleToplu(eklenecek);
+        BarkodKatalog.KatkidaBulunToplu(eklenecek);
+        ListeyiYenile();
+
+        var ozet = $"Okunan satır: {sonuc.OkunanSatir}\nEklenen ürün: {eklenen}\nZaten kayıtlı olduğu için atlanan: {atlanan}";
+        if (sonuc.Hatalar.Count > 0)
+        {
+            const int enFazla = 10;
+            ozet += "\n\nHatalar:\n" + string.Join("\n", sonuc.Hatalar.Take(enFazla));
+            if (sonuc.Hatalar.Count > enFazla) ozet += $"\n… ve {sonuc.Hatalar.Count - enFazla} hata daha.";
+        }
+        return ozet;
     }
 }
