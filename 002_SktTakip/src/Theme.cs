@@ -35,7 +35,11 @@ public static class Theme
 
     public static void TercihiYukle()
     {
-        try { Koyu = File.Exists(DosyaYolu()) && File.ReadAllText(DosyaYolu()).Trim() == "koyu"; }
+        try
+        {
+            var yol = DosyaYolu();
+            Koyu = File.Exists(yol) && File.ReadAllText(yol).Trim() == "koyu";
+        }
         catch { Koyu = false; }
     }
 
