@@ -299,12 +299,15 @@ namespace SktTakip
                 // SKT bulunamadıysa en iyi tarih sütununu kullan
                 if (fSkt == 0 && fSktAlt != 0) fSkt = fSktAlt;
 
-                // Only found roles override the defaults, so two roles can end up on the same
-                // column, e.g. a found name in column 1 alongside the default Barkod column 1.
-                if (fBarkod != 0) colBarkod = fBarkod;
-                if (fAd != 0) colAd = fAd;
-                if (fRaf != 0) colRaf = fRaf;
-                if (fSkt != 0) colSkt = fSkt;
+                // Found roles override the defaults; a role left on a default column that a found
+                // header gives to another role reads an empty column past the last one instead,
+                // e.g. a found name in column 1 is not read again as the default Barkod column 1.
+                int[] bulunan = { fBarkod, fAd, fRaf, fSkt };
+                int bos = (ws.LastColumnUsed()?.ColumnNumber() ?? 4) + 1;
+                if (fBarkod != 0) colBarkod = fBarkod; else if (bulunan.Contains(colBarkod)) colBarkod = bos;
+                if (fAd != 0) colAd = fAd; else if (bulunan.Contains(colAd)) colAd = bos;
+                if (fRaf != 0) colRaf = fRaf; else if (bulunan.Contains(colRaf)) colRaf = bos;
+                if (fSkt != 0) colSkt = fSkt; else if (bulunan.Contains(colSkt)) colSkt = bos;
             }
             catch
             {

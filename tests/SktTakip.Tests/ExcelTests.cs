@@ -98,5 +98,9 @@ public class ExcelTests
         var sonuc = ExcelHelper.IceriAktar(yol);
         Assert.Empty(sonuc.Hatalar);
         Assert.Equal(new[] { ("111111", "Tarih Hücreli", "R1", "05.03.2031"), ("222222", "Seri Numaralı", "R2", "06.03.2031") }, sonuc.Eklenecek);
+
+        // Başlığı olmayan barkod, varsayılan A sütununu bulunan ürün adından almaz.
+        var adVeSkt = Sayfa(new object[] { "Ürün Adı", "SKT" }, new object[] { "Barkodsuz Ayran", "07.03.2031" });
+        Assert.Equal(new[] { ("", "Barkodsuz Ayran", "", "07.03.2031") }, ExcelHelper.IceriAktar(adVeSkt).Eklenecek);
     }
 }
