@@ -1,5 +1,5 @@
 // Kısa örnek: üretici anahtar çifti, yeni lisans anahtarı ve müşteri tarafında etkinleştirme denemesi.
-// Kullanım: dotnet run --project 001_SktTakipLicensing/example -- <parola> <gün> <firma adı>
+// Kullanım: dotnet run --project SktTakip.Licensing/example -- <parola> <gün> <firma adı>
 using SktTakip.Licensing;
 
 if (args.Length < 3 || !int.TryParse(args[1], out var gun))
