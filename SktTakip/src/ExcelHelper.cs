@@ -216,8 +216,8 @@ namespace SktTakip
             }
             catch (Exception ex)
             {
-                // Any failure while reading drops rows gathered so far? No: Eklenecek keeps rows
-                // added before the exception, so callers see partial results alongside this error.
+                // Eklenecek keeps rows added before the exception, so callers see partial results
+                // alongside this error.
                 sonuc.Hatalar.Add("Excel dosyası açılamadı: " + ex.Message +
                     "\nDosyanın bozuk olmadığından ve gerçek bir .xlsx olduğundan emin olun.");
             }
@@ -365,8 +365,7 @@ namespace SktTakip
                 }
 
                 // Metin olarak tarih
-                string s = cell.GetString().Trim();
-                return s;
+                return cell.GetString().Trim();
             }
             catch { return ""; }
         }

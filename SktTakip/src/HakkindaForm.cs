@@ -15,8 +15,6 @@ namespace SktTakip
             BackColor = Theme.Bg;
             Font = Theme.FontBody;
 
-            string surum = "1.0.12";
-
             Controls.Add(new Label
             {
                 Text = "EvmeDor", ForeColor = Theme.Accent, Font = new Font("Segoe UI", 22f, FontStyle.Bold),
@@ -29,7 +27,7 @@ namespace SktTakip
             });
             Controls.Add(new Label
             {
-                Text = "Sürüm " + surum, ForeColor = Theme.TextSecondary, Font = Theme.FontSmall,
+                Text = "Sürüm " + AppUpdater.GuncelSurum, ForeColor = Theme.TextSecondary, Font = Theme.FontSmall,
                 Location = new Point(28, 90), AutoSize = true, BackColor = Color.Transparent
             });
 
