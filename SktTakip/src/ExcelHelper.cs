@@ -255,6 +255,9 @@ namespace SktTakip
                 // LastColumnUsed covers the whole sheet, not only row 1; an empty sheet falls back
                 // to 4 so the default A-D columns are still scanned.
                 int lastCol = ws.LastColumnUsed()?.ColumnNumber() ?? 4;
+                // The first empty column past the last used one, for roles whose default column a
+                // found header takes (see below).
+                int bos = lastCol + 1;
                 // Header search stops at column 30, so a matching header further right is ignored
                 // and the defaults stay in force.
                 if (lastCol > 30) lastCol = 30;
@@ -303,7 +306,6 @@ namespace SktTakip
                 // header gives to another role reads an empty column past the last one instead,
                 // e.g. a found name in column 1 is not read again as the default Barkod column 1.
                 int[] bulunan = { fBarkod, fAd, fRaf, fSkt };
-                int bos = (ws.LastColumnUsed()?.ColumnNumber() ?? 4) + 1;
                 if (fBarkod != 0) colBarkod = fBarkod; else if (bulunan.Contains(colBarkod)) colBarkod = bos;
                 if (fAd != 0) colAd = fAd; else if (bulunan.Contains(colAd)) colAd = bos;
                 if (fRaf != 0) colRaf = fRaf; else if (bulunan.Contains(colRaf)) colRaf = bos;
